@@ -55,7 +55,7 @@ public class ChatHub : Hub
         {
             if (Message.ToLower() != "chat closed by client !")
             {
-                dt = fnobj.GetData("exec dbo.OMNI_ASSIGN_CHAT 'chat','" + SqlText(Encryption.Decrypt(Request_from, "ENCRYPTION_KEY")) + "','" + SqlText(sessionid) + "'");
+                dt = fnobj.GetData("exec dbo.OMNI_ASSIGN_CHAT 'chat','" + SqlText(FunciotnClass.Decrypt(Request_from, System.Configuration.ConfigurationManager.AppSettings["ENCRYPTION_KEY"])) + "','" + SqlText(sessionid) + "'");
                 DataTable Chatdatat = fnobj.GetData(" select top 1 * from Client_chat_Login where sessionid='" + SqlText(sessionid) + "'");
 
                 if (dt.Rows.Count > 0)
@@ -524,7 +524,7 @@ public class ChatHub : Hub
 
     public static void GetXmlFile(string date, string message, string sendby, string sessionid, string agentsessionid, string Chat_Type)
     {
-        string sFileName =(HttpContext.Current.Server.MapPath("\\chat\\" + sessionid + "_" + agentsessionid + ".xml"));
+        string sFileName =(HttpContext.Current.Server.MapPath("~/chat/" + sessionid + "_" + agentsessionid + ".xml"));
         if (File.Exists(sFileName))
         {
             DataSet ds = new DataSet();
