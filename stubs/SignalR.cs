@@ -267,7 +267,9 @@ namespace Microsoft.AspNet.SignalR
                     answer = new { C = NextCursor(), M = connection.Take(TimeSpan.FromSeconds(5)) };
                     break;
                 case "send":
-                    answer = Invoke(JObject.Parse(context.Request.Form["data"]), token, context);
+                    // The .NET client sends the form without a Content-Type, so the body is read as it is.
+                    string body = new System.IO.StreamReader(context.Request.InputStream).ReadToEnd();
+                    answer = Invoke(JObject.Parse(HttpUtility.ParseQueryString(body)["data"]), token, context);
                     break;
                 case "abort":
                     Connections.TryRemove(token ?? "", out connection);

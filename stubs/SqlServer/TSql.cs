@@ -85,6 +85,11 @@ public class TSqlEngine
         "PARTITION", "COLLATE", "ESCAPE"
     };
 
+    static readonly HashSet<string> SelectListEnds = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+    {
+        "FROM", "INTO", "WHERE", "GROUP", "ORDER", "HAVING", "UNION", "EXCEPT", "INTERSECT"
+    };
+
     readonly SqliteConnection db;
     readonly object gate = new object();
     readonly Dictionary<string, Procedure> procedures = new Dictionary<string, Procedure>(StringComparer.OrdinalIgnoreCase);
@@ -733,7 +738,38 @@ public class TSqlEngine
             }
         }
         if (limits.Remove(0, out string outer)) output.Add(Raw("LIMIT " + outer));
+        output = NameColumns(output);
         return Render(output, 0, output.Count);
+    }
+
+    // SQL Server names a selected column as the query writes it (os.pid is "pid"); SQLite would name it as
+    // its table declares it, so such columns get that name as an alias.
+    static List<Tok> NameColumns(List<Tok> toks)
+    {
+        for (int i = 0; i < toks.Count; i++)
+        {
+            if (!toks[i].Is("SELECT")) continue;
+            int start = i + 1, depth = 0;
+            for (int k = start; k <= toks.Count; k++)
+            {
+                bool atEnd = k == toks.Count || (depth == 0 && (toks[k].IsSym(")") || (toks[k].Kind == TokKind.Raw && toks[k].Text.StartsWith("LIMIT ")) || (toks[k].Kind == TokKind.Word && SelectListEnds.Contains(toks[k].Text))));
+                if (atEnd || (depth == 0 && toks[k].IsSym(",")))
+                {
+                    int length = k - start;
+                    bool reference = length % 2 == 1 && Enumerable.Range(start, length).All(j => (j - start) % 2 == 1 ? toks[j].IsSym(".") : toks[j].Kind == TokKind.Ident || (toks[j].Kind == TokKind.Word && !NotOperands.Contains(toks[j].Text) && !toks[j].Is("NULL")));
+                    if (reference && length > 0)
+                    {
+                        toks.Insert(k, Raw("AS \"" + toks[k - 1].Text.Replace("\"", "\"\"") + "\""));
+                        k++;
+                    }
+                    if (atEnd) break;
+                    start = k + 1;
+                }
+                else if (toks[k].IsSym("(")) depth++;
+                else if (toks[k].IsSym(")")) depth--;
+            }
+        }
+        return toks;
     }
 
     // Writes the tokens as SQLite text; a run of terms joined by '+' becomes tsql_plus(...) calls, which add
