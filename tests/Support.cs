@@ -75,6 +75,11 @@ sealed class HubClient : IDisposable
         throw new TimeoutException(name + " never came; got: " + string.Join(", ", calls.Select(c => c.Name)));
     }
 
+    public IEnumerable<IList<JToken>> Calls(string name)
+    {
+        return calls.Where(c => c.Name == name).Select(c => c.Args);
+    }
+
     public void Dispose()
     {
         Connection.Stop(TimeSpan.FromSeconds(2));
