@@ -125,7 +125,7 @@ CREATE TABLE Facebook_Comments (
     User_Id INT,
     IsSeen BIT,
     Del_Flag BIT,
-    Created_time DATETIME
+    Comment_Date DATETIME
 )
 GO
 CREATE TABLE FacebookWebHook_Log (
@@ -178,7 +178,7 @@ CREATE PROCEDURE ADDFaceBookComments
 AS
 BEGIN
     IF @Action = 'add'
-        INSERT INTO Facebook_Comments (Comment_Id, Post_Id, Parent_Id, Page_Id, Comment_from_Id, Comment_By, Comment, Item, Verb, Direction, User_Id, IsSeen, Created_time)
+        INSERT INTO Facebook_Comments (Comment_Id, Post_Id, Parent_Id, Page_Id, Comment_from_Id, Comment_By, Comment, Item, Verb, Direction, User_Id, IsSeen, Comment_Date)
         VALUES (@Comment_Id, @Post_Id, @Parent_Id, @Page_Id, @Comment_from_Id, @Comment_By, @Comment, @Item, @Verb, @Direction, @User_Id, 1, GETDATE())
 END
 GO

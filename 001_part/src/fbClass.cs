@@ -8,6 +8,7 @@ using Newtonsoft.Json;
 public class fbClass
 {
     FunciotnClass FunctionClassObj = new FunciotnClass();
+    static string GraphUrl = System.Configuration.ConfigurationManager.AppSettings["FacebookGraphUrl"] ?? "https://graph.facebook.com/";
     public fbClass()
     {
 
@@ -28,7 +29,7 @@ public class fbClass
                 RegenerateFacebookPageToken(dt);
                 dt = FunctionClassObj.GetData("SELECT *,ISNULL(DATEDIFF(DD,Last_Update,GETDATE()),0) LastUpdateDays FROM OMNI_SETUP WHERE FB_PAGE_ID='" + dt.Rows[0]["FB_PAGE_ID"].ToString().Replace("'", "''") + "'");
             }
-            var httpWebRequest = (HttpWebRequest)WebRequest.Create("https://graph.facebook.com/v4.0/me/messages?access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString());
+            var httpWebRequest = (HttpWebRequest)WebRequest.Create(GraphUrl + "v4.0/me/messages?access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString());
             httpWebRequest.ContentType = "application/json";
             httpWebRequest.Method = "POST";
             json_data = JsonConvert.SerializeObject(new
@@ -85,7 +86,7 @@ public class fbClass
                 RegenerateFacebookPageToken(dt);
                 dt = FunctionClassObj.GetData("SELECT *,ISNULL(DATEDIFF(DD,Last_Update,GETDATE()),0) LastUpdateDays FROM OMNI_SETUP WHERE FB_PAGE_ID='" + dt.Rows[0]["FB_PAGE_ID"].ToString().Replace("'", "''") + "'");
             }
-            var httpWebRequest = (HttpWebRequest)WebRequest.Create("https://graph.facebook.com/v4.0/me/messages?access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString());
+            var httpWebRequest = (HttpWebRequest)WebRequest.Create(GraphUrl + "v4.0/me/messages?access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString());
             httpWebRequest.ContentType = "application/json";
             httpWebRequest.Method = "POST";
             json_data = JsonConvert.SerializeObject(new
@@ -133,7 +134,7 @@ public class fbClass
         try
         {
             var dt = GetOmniDetail(Page_ID);
-            var httpWebRequest = (HttpWebRequest)WebRequest.Create("https://graph.facebook.com/" + CommentId + "/comments?access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString());
+            var httpWebRequest = (HttpWebRequest)WebRequest.Create(GraphUrl + "" + CommentId + "/comments?access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString());
             httpWebRequest.ContentType = "application/json";
             httpWebRequest.Method = "POST";
             json_data = JsonConvert.SerializeObject(new
@@ -180,7 +181,7 @@ public class fbClass
         try
         {
             var dt = GetOmniDetail(Page_ID);
-            var httpWebRequest = (HttpWebRequest)WebRequest.Create("https://graph.facebook.com/" + Comment_Id + "?method=delete&access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString());
+            var httpWebRequest = (HttpWebRequest)WebRequest.Create(GraphUrl + "" + Comment_Id + "?method=delete&access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString());
             json_data = "https://graph.facebook.com/" + Comment_Id + "?method=delete";
             httpWebRequest.ContentType = "application/json";
             httpWebRequest.Method = "GET";
@@ -220,7 +221,7 @@ public class fbClass
         try
         {
             var dt = GetOmniDetail(Page_ID);
-            var httpWebRequest = (HttpWebRequest)WebRequest.Create("https://graph.facebook.com/" + UserId + "?fields=first_name,last_name&access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString());
+            var httpWebRequest = (HttpWebRequest)WebRequest.Create(GraphUrl + "" + UserId + "?fields=first_name,last_name&access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString());
             httpWebRequest.ContentType = "application/json";
             httpWebRequest.Method = "GET";
             var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
@@ -258,7 +259,7 @@ public class fbClass
         string ret = "", json_data = "";
         try
         {
-            var httpWebRequest = (HttpWebRequest)WebRequest.Create("https://graph.facebook.com/v4.0/" + dtFbDetails.Rows[0]["Fb_User_Id"].ToString() + "/accounts?access_token=" + dtFbDetails.Rows[0]["Fb_Page_Access_Token"]);
+            var httpWebRequest = (HttpWebRequest)WebRequest.Create(GraphUrl + "v4.0/" + dtFbDetails.Rows[0]["Fb_User_Id"].ToString() + "/accounts?access_token=" + dtFbDetails.Rows[0]["Fb_Page_Access_Token"]);
             httpWebRequest.ContentType = "application/json";
             httpWebRequest.Method = "GET";
             var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
@@ -369,7 +370,7 @@ public class fbClass
             try
             {
                 var dt = FunctionClassObj.GetData("SELECT * FROM OMNI_SETUP WHERE FB_PAGE_ID='" + (Page_ID ?? "").Replace("'", "''") + "'");
-                json_data = "https://graph.facebook.com/v4.0/" + LeadgenId + "/";
+                json_data = GraphUrl + "v4.0/" + LeadgenId + "/";
                 var httpWebRequest = (HttpWebRequest)WebRequest.Create(json_data + "?access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString());
                 httpWebRequest.ContentType = "application/json";
                 httpWebRequest.Method = "GET";

@@ -26,4 +26,35 @@ public partial class facebookwebhook : System.Web.UI.Page, IRequiresSessionState
     }
 
     FunciotnClass FunctionClassObj = new FunciotnClass();
+
+    protected void Page_Load(object sender, EventArgs e)
+    {
+        if (Request.QueryString["hub.mode"] == "subscribe")
+        {
+            Response.Write(Request.QueryString["hub.challenge"]);
+            return;
+        }
+        string input = "";
+        using (var reader = new System.IO.StreamReader(Request.InputStream))
+        {
+            input = reader.ReadToEnd();
+        }
+        fbClass.FBMessageRootObject root = JsonConvert.DeserializeObject<fbClass.FBMessageRootObject>(input);
+        if (root == null || root.entry == null)
+        {
+            return;
+        }
+        fbClass fbClassObj = new fbClass();
+        foreach (fbClass.FBMessageEntry entry in root.entry)
+        {
+            foreach (fbClass.FBMessaging messaging in entry.messaging ?? new System.Collections.Generic.List<fbClass.FBMessaging>())
+            {
+                if (messaging.message != null)
+                {
+                    string CID = fbClassObj.GetOmniDetail(entry.id).Rows[0]["CID"].ToString();
+                    ChatHub.SendMsgToAgent(messaging.message.text, "FB_Message", messaging.sender.id, entry.id, CID);
+                }
+            }
+        }
+    }
 }

@@ -14,7 +14,7 @@ var objects = new HashSet<string>((data["posts"]?.AsArray() ?? new JsonArray()).
 var gate = new object();
 int counter = 0;
 
-var app = WebApplication.CreateBuilder(args).Build();
+var app = WebApplication.CreateBuilder(args.Skip(1).ToArray()).Build();
 
 JsonNode Page(string token)
 {
@@ -120,7 +120,7 @@ app.MapGet("/{id}", (string id, HttpRequest request) =>
     return Results.Json(new JsonObject { ["first_name"] = (string)user["first_name"], ["last_name"] = (string)user["last_name"], ["id"] = id });
 });
 
-app.MapPost("/1.1/direct_messages/{action}", async (string action, HttpRequest request) =>
+app.MapPost("/1.1/direct_messages/{**action}", async (string action, HttpRequest request) =>
 {
     string body = await new StreamReader(request.Body).ReadToEndAsync();
     var form = request.HasFormContentType ? System.Web.HttpUtility.ParseQueryString(body) : new System.Collections.Specialized.NameValueCollection();
