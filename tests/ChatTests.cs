@@ -219,15 +219,27 @@ public class ChatTests
     }
 
     [Fact]
-    public async Task J22_J23_J24_typing_both_ways_and_dispose()
+    public async Task J22_agent_typing_reaches_the_visitor()
     {
         using Chat chat = await Chat.Open("S22");
         await chat.Agent.Hub.Invoke("SendTypingNotiFicationToClient", chat.Visitor.Id, chat.Agent.Id, "alice", "CHAT");
         await chat.Visitor.WaitFor("GetKeyPressEventFromAgent", a => (string)a[0] == chat.Agent.Id && (string)a[1] == "alice");
-        await chat.Visitor.Hub.Invoke("OnetoOneAgentKeyPress", "typ", chat.Visitor.Id, "S22", "A1", "CHAT", "", chat.Agent.Id, "7");
-        await chat.Agent.WaitFor("OmniMessageKeyPress", a => (string)a[0] == "typ" && (string)a[2] == "S22");
-        await chat.Agent.Hub.Invoke("ChatDisposeByAgent", chat.Visitor.Id, "S22", "A1", chat.Agent.Id);
-        await chat.Visitor.WaitFor("DisposeByAgent", a => (string)a[1] == "S22");
+    }
+
+    [Fact]
+    public async Task J23_visitor_typing_reaches_the_agent()
+    {
+        using Chat chat = await Chat.Open("S23");
+        await chat.Visitor.Hub.Invoke("OnetoOneAgentKeyPress", "typ", chat.Visitor.Id, "S23", "A1", "CHAT", "", chat.Agent.Id, "7");
+        await chat.Agent.WaitFor("OmniMessageKeyPress", a => (string)a[0] == "typ" && (string)a[2] == "S23");
+    }
+
+    [Fact]
+    public async Task J24_agent_disposes_the_chat()
+    {
+        using Chat chat = await Chat.Open("S24");
+        await chat.Agent.Hub.Invoke("ChatDisposeByAgent", chat.Visitor.Id, "S24", "A1", chat.Agent.Id);
+        await chat.Visitor.WaitFor("DisposeByAgent", a => (string)a[1] == "S24");
     }
 
     [Fact]
