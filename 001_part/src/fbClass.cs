@@ -134,7 +134,7 @@ public class fbClass
         try
         {
             var dt = GetOmniDetail(Page_ID);
-            var httpWebRequest = (HttpWebRequest)WebRequest.Create(GraphUrl + "" + CommentId + "/comments?access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString());
+            var httpWebRequest = (HttpWebRequest)WebRequest.Create(GraphUrl + CommentId + "/comments?access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString());
             httpWebRequest.ContentType = "application/json";
             httpWebRequest.Method = "POST";
             json_data = JsonConvert.SerializeObject(new
@@ -181,7 +181,7 @@ public class fbClass
         try
         {
             var dt = GetOmniDetail(Page_ID);
-            var httpWebRequest = (HttpWebRequest)WebRequest.Create(GraphUrl + "" + Comment_Id + "?method=delete&access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString());
+            var httpWebRequest = (HttpWebRequest)WebRequest.Create(GraphUrl + Comment_Id + "?method=delete&access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString());
             json_data = "https://graph.facebook.com/" + Comment_Id + "?method=delete";
             httpWebRequest.ContentType = "application/json";
             httpWebRequest.Method = "GET";
@@ -221,7 +221,7 @@ public class fbClass
         try
         {
             var dt = GetOmniDetail(Page_ID);
-            var httpWebRequest = (HttpWebRequest)WebRequest.Create(GraphUrl + "" + UserId + "?fields=first_name,last_name&access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString());
+            var httpWebRequest = (HttpWebRequest)WebRequest.Create(GraphUrl + UserId + "?fields=first_name,last_name&access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString());
             httpWebRequest.ContentType = "application/json";
             httpWebRequest.Method = "GET";
             var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
