@@ -160,8 +160,6 @@ namespace Microsoft.AspNet.SignalR
     {
         private readonly Queue<JObject> messages = new Queue<JObject>();
 
-        public List<string> Hubs = new List<string>();
-
         public void Enqueue(JObject message)
         {
             lock (messages)
@@ -189,6 +187,8 @@ namespace Microsoft.AspNet.SignalR
     public class LongPollingHandler : IHttpHandler, IRouteHandler
     {
         public static readonly ConcurrentDictionary<string, ClientConnection> Connections = new ConcurrentDictionary<string, ClientConnection>();
+
+        private static readonly ConcurrentDictionary<string, Type> HubTypes = new ConcurrentDictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
 
         private static long cursor;
 
@@ -241,8 +241,7 @@ namespace Microsoft.AspNet.SignalR
                         return;
                     }
                     connection = Connections.GetOrAdd(token, key => new ClientConnection());
-                    connection.Hubs = JArray.Parse(context.Request.QueryString["connectionData"] ?? "[]").Select(hub => (string)hub["name"] ?? (string)hub["Name"]).ToList();
-                    foreach (string hubName in connection.Hubs)
+                    foreach (string hubName in JArray.Parse(context.Request.QueryString["connectionData"] ?? "[]").Select(hub => (string)hub["name"] ?? (string)hub["Name"]))
                     {
                         Hub hub = CreateHub(hubName, token, context);
                         Task done = operation == "connect" ? hub.OnConnected() : hub.OnReconnected();
@@ -288,9 +287,10 @@ namespace Microsoft.AspNet.SignalR
 
         private static Hub CreateHub(string hubName, string connectionId, HttpContext context)
         {
-            Type hubType = AppDomain.CurrentDomain.GetAssemblies()
+            // Hub types are looked up once by name; every later call of the hub reuses the type found.
+            Type hubType = HubTypes.GetOrAdd(hubName, name => AppDomain.CurrentDomain.GetAssemblies()
                 .SelectMany(assembly => { try { return assembly.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } })
-                .FirstOrDefault(type => typeof(Hub).IsAssignableFrom(type) && !type.IsAbstract && string.Equals(Hub.NameOf(type), hubName, StringComparison.OrdinalIgnoreCase));
+                .FirstOrDefault(type => typeof(Hub).IsAssignableFrom(type) && !type.IsAbstract && string.Equals(Hub.NameOf(type), name, StringComparison.OrdinalIgnoreCase)));
             if (hubType == null)
             {
                 throw new InvalidOperationException("'" + hubName + "' Hub could not be resolved.");

@@ -52,28 +52,28 @@ public class twitter
                 }
             }
         });
-        return Post("1.1/direct_messages/events/new.json", "application/json", json_data, new Dictionary<string, string>());
+        return Post("1.1/direct_messages/events/new.json", json_data, new Dictionary<string, string>());
     }
 
     public string DirectMessageTypingIndiator(string recipientId)
     {
-        var form = new Dictionary<string, string> { { "recipient_id", recipientId } };
-        return Post("1.1/direct_messages/indicate_typing.json", "application/x-www-form-urlencoded", "recipient_id=" + Uri.EscapeDataString(recipientId), form);
+        return Post("1.1/direct_messages/indicate_typing.json", null, new Dictionary<string, string> { { "recipient_id", recipientId } });
     }
 
-    private string Post(string path, string contentType, string body, Dictionary<string, string> formParams)
+    // Sends the JSON body, or the form fields when there is no JSON; the form fields are signed too.
+    private string Post(string path, string json_data, Dictionary<string, string> formParams)
     {
         string ret = "";
         try
         {
             string url = (ConfigurationManager.AppSettings["TwitterApiUrl"] ?? "https://api.twitter.com/") + path;
             var httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
-            httpWebRequest.ContentType = contentType;
+            httpWebRequest.ContentType = json_data != null ? "application/json" : "application/x-www-form-urlencoded";
             httpWebRequest.Method = "POST";
             httpWebRequest.Headers.Add("Authorization", AuthorizationHeader("POST", url, formParams));
             using (var streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))
             {
-                streamWriter.Write(body);
+                streamWriter.Write(json_data ?? string.Join("&", formParams.Select(p => Uri.EscapeDataString(p.Key) + "=" + Uri.EscapeDataString(p.Value))));
             }
             var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
             using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))

@@ -10,7 +10,7 @@ using System.Text.Json.Nodes;
 JsonObject data = JsonNode.Parse(File.ReadAllText(args[0])).AsObject();
 var sent = new JsonArray();
 var comments = new HashSet<string>((data["comments"]?.AsArray() ?? new JsonArray()).Select(c => (string)c));
-var objects = new HashSet<string>((data["posts"]?.AsArray() ?? new JsonArray()).Select(p => (string)p).Concat(comments));
+var posts = new HashSet<string>((data["posts"]?.AsArray() ?? new JsonArray()).Select(p => (string)p));
 var gate = new object();
 int counter = 0;
 
@@ -70,12 +70,11 @@ app.MapPost("/{id}/comments", async (string id, HttpRequest request) =>
     string newId;
     lock (gate)
     {
-        if (!objects.Contains(id))
+        if (!posts.Contains(id) && !comments.Contains(id))
         {
             return GraphError("Unsupported post request. Object with ID '" + id + "' does not exist.", 100);
         }
         newId = id + "_" + Interlocked.Increment(ref counter);
-        objects.Add(newId);
         comments.Add(newId);
     }
     return Record(new JsonObject { ["kind"] = "comment", ["page"] = (string)page["id"], ["parent"] = id, ["id"] = newId, ["text"] = (string)body["message"] }, new JsonObject { ["id"] = newId });
@@ -108,7 +107,6 @@ app.MapGet("/{id}", (string id, HttpRequest request) =>
             {
                 return GraphError("Unsupported delete request. Object with ID '" + id + "' does not exist.", 100);
             }
-            objects.Remove(id);
         }
         return Record(new JsonObject { ["kind"] = "delete", ["page"] = (string)page["id"], ["id"] = id }, new JsonObject { ["success"] = true });
     }

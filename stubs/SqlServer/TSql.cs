@@ -250,6 +250,23 @@ public class TSqlEngine
         throw new Exception("Incorrect syntax: missing ')'.");
     }
 
+    // The index of the next ',' outside parentheses from i, or end when there is none before it.
+    static int NextComma(List<Tok> toks, int i, int end)
+    {
+        for (int depth = 0; i < end && !(depth == 0 && toks[i].IsSym(",")); i++)
+        {
+            if (toks[i].IsSym("(")) depth++;
+            else if (toks[i].IsSym(")")) depth--;
+        }
+        return i;
+    }
+
+    // Passes over a "dbo." schema prefix at i.
+    static int SkipSchema(List<Tok> toks, int i)
+    {
+        return i + 1 < toks.Count && toks[i].Text.Equals("dbo", StringComparison.OrdinalIgnoreCase) && toks[i + 1].IsSym(".") ? i + 2 : i;
+    }
+
     static List<Stmt> ParseList(List<Tok> toks, ref int i, bool inBlock)
     {
         var list = new List<Stmt>();
@@ -368,13 +385,8 @@ public class TSqlEngine
             while (i < toks.Count && toks[i].Kind == TokKind.Var)
             {
                 string name = toks[i].Text;
-                int depth = 0, start = ++i;
-                while (i < toks.Count && !(depth == 0 && toks[i].IsSym(",")))
-                {
-                    if (toks[i].IsSym("(")) depth++;
-                    else if (toks[i].IsSym(")")) depth--;
-                    i++;
-                }
+                int start = ++i;
+                i = NextComma(toks, i, toks.Count);
                 int equals = toks.FindIndex(start, i - start, t => t.IsSym("="));
                 variables[name] = equals < 0 ? null : Evaluate(toks.GetRange(equals + 1, i - equals - 1), variables);
                 i++;
@@ -512,8 +524,7 @@ public class TSqlEngine
     void DefineProcedure(string source, bool store)
     {
         List<Tok> toks = Tokenize(source);
-        int i = 2;
-        if (toks[i].Text.Equals("dbo", StringComparison.OrdinalIgnoreCase) && toks[i + 1].IsSym(".")) i += 2;
+        int i = SkipSchema(toks, 2);
         string name = toks[i++].Text;
         var procedure = new Procedure();
         int depth = 0;
@@ -547,8 +558,7 @@ public class TSqlEngine
 
     void RunProcedure(List<Tok> toks, Dictionary<string, object> variables, List<TSqlResult> results)
     {
-        int i = 1;
-        if (toks[i].Text.Equals("dbo", StringComparison.OrdinalIgnoreCase) && toks[i + 1].IsSym(".")) i += 2;
+        int i = SkipSchema(toks, 1);
         string name = toks[i++].Text;
         if (!procedures.TryGetValue(name, out Procedure procedure))
         {
@@ -625,13 +635,7 @@ public class TSqlEngine
         int i = open + 1;
         while (i < close)
         {
-            int end = i, depth = 0;
-            while (end < close && !(depth == 0 && toks[end].IsSym(",")))
-            {
-                if (toks[end].IsSym("(")) depth++;
-                else if (toks[end].IsSym(")")) depth--;
-                end++;
-            }
+            int end = NextComma(toks, i, close);
             List<Tok> column = toks.GetRange(i, end - i);
             if (column.Count > 1 && !column[0].Is("PRIMARY") && !column[0].Is("CONSTRAINT") && !column[0].Is("UNIQUE") && !column[0].Is("FOREIGN"))
             {
@@ -716,13 +720,7 @@ public class TSqlEngine
             }
             else if (call && (word == "DATEDIFF" || word == "CONVERT"))
             {
-                int comma = i + 2, level = 0;
-                while (!(level == 0 && toks[comma].IsSym(",")))
-                {
-                    if (toks[comma].IsSym("(")) level++;
-                    else if (toks[comma].IsSym(")")) level--;
-                    comma++;
-                }
+                int comma = NextComma(toks, i + 2, toks.Count);
                 string argument = string.Concat(toks.GetRange(i + 2, comma - i - 2).Select(x => x.Text)).ToLowerInvariant();
                 output.Add(Raw(word == "DATEDIFF" ? "tsql_datediff" : "tsql_convert"));
                 output.Add(toks[i + 1]);
