@@ -202,8 +202,7 @@ public class ChatTests
     public async Task J20_agent_reply_reaches_the_visitor()
     {
         using Chat chat = await Chat.Open("S20");
-        var reply = new { ChatType = "CHAT", Message = "hi there", Connectionid = chat.Visitor.Id, sessionid = "S20", AgentSessionid = "A1", AgentConnectionid = chat.Agent.Id, PID = "7", ip = "" };
-        await chat.Agent.Hub.Invoke("OnetoOneClient", JObject.FromObject(reply).ToString());
+        await chat.Agent.Reply("CHAT", "hi there", "S20", chat.Visitor.Id);
         await chat.Visitor.WaitFor("broadcastMessage", a => (string)a[0] == "hi there" && (string)a[3] == "A1");
         Assert.Equal(new[] { "hi there" }, Stored("S20", "Agent"));
     }

@@ -130,21 +130,15 @@ public class SocialTests
         return await HubClient.Connect(("AgentsessionId", "A1"), ("Agent", "alice"));
     }
 
-    static Task Reply(HubClient agent, string chatType, string message, string to, string via)
-    {
-        var reply = new { ChatType = chatType, Message = message, Connectionid = via, sessionid = to, AgentSessionid = "A1", AgentConnectionid = agent.Id, PID = "7", ip = "" };
-        return agent.Hub.Invoke("OnetoOneClient", JObject.FromObject(reply).ToString());
-    }
-
     [Fact]
     public async Task J20_agent_replies_on_Messenger_comments_and_Twitter()
     {
         using HubClient agent = await Agent();
-        await Reply(agent, "FB_Message", "Hello from the shop", "FAN9", "PAGE1");
+        await agent.Reply("FB_Message", "Hello from the shop", "FAN9", "PAGE1");
         Assert.Equal("FAN9", (string)(await SentWhere("message", "text", "Hello from the shop"))["recipient"]);
-        await Reply(agent, "FB_Comment", "Thanks, fan", "P1_C1", "PAGE1");
+        await agent.Reply("FB_Comment", "Thanks, fan", "P1_C1", "PAGE1");
         Assert.Equal("P1_C1", (string)(await SentWhere("comment", "text", "Thanks, fan"))["parent"]);
-        await Reply(agent, "twitter", "Hi on Twitter", "TWUSER", "TW1");
+        await agent.Reply("twitter", "Hi on Twitter", "TWUSER", "TW1");
         Assert.Equal("TWUSER", (string)(await SentWhere("dm", "text", "Hi on Twitter"))["recipient"]);
         Assert.Equal(3, Backend.Query("SELECT 1 FROM process_7_Omni WHERE SendBy = 'Agent'").Rows.Count);
     }
@@ -153,7 +147,7 @@ public class SocialTests
     public async Task Old_page_token_is_renewed_before_sending()
     {
         using HubClient agent = await Agent();
-        await Reply(agent, "FB_Message", "From the old page", "FAN9", "PAGE2");
+        await agent.Reply("FB_Message", "From the old page", "FAN9", "PAGE2");
         Assert.Equal("PAGE2", (string)(await SentWhere("message", "text", "From the old page"))["page"]);
         Assert.NotNull(await SentWhere("accounts", "user", "OWNER2"));
         Assert.Equal("NEWTOKEN2", Backend.Query("SELECT Fb_Page_Access_Token FROM OMNI_Setup WHERE FB_Page_Id = 'PAGE2'").Rows[0][0]);

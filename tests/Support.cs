@@ -75,6 +75,13 @@ sealed class HubClient : IDisposable
         throw new TimeoutException(name + " never came; got: " + string.Join(", ", calls.Select(c => c.Name)));
     }
 
+    // An agent's reply (OnetoOneClient) to a session, through the visitor's connection or the page or account.
+    public Task Reply(string chatType, string message, string to, string via)
+    {
+        var reply = new { ChatType = chatType, Message = message, Connectionid = via, sessionid = to, AgentSessionid = "A1", AgentConnectionid = Id, PID = "7", ip = "" };
+        return Hub.Invoke("OnetoOneClient", JObject.FromObject(reply).ToString());
+    }
+
     public IEnumerable<IList<JToken>> Calls(string name)
     {
         return calls.Where(c => c.Name == name).Select(c => c.Args);
