@@ -1,6 +1,7 @@
 #!/bin/bash
 # Builds the program, then starts the SQL Server stand-in, the social API stand-in, fastcgi-mono-server4
-# and nginx; Ctrl-C stops them all. Extra .sql files named on the command line are run after the schema.
+# and nginx; Ctrl-C stops them all. A new database is made from the schema and the .sql files named on the
+# command line; an existing one is opened as it is.
 # BACKEND_DB names another database file (test.sh starts a fresh one).
 set -e
 cd "$(dirname "$0")"
@@ -26,7 +27,7 @@ trap 'exit 0' INT TERM
 
 mkdir -p "$(dirname "$DB")" site/chat
 if [ -f "$DB" ]; then
-    "$RUN/sqlserver/SqlServer" 14330 "$DB" "${SCRIPTS[@]}" &
+    "$RUN/sqlserver/SqlServer" 14330 "$DB" &
 else
     "$RUN/sqlserver/SqlServer" 14330 "$DB" "$ROOT/Database/schema.sql" "${SCRIPTS[@]}" &
 fi
