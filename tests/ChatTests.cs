@@ -87,6 +87,14 @@ public class ChatTests
         var options = System.Text.RegularExpressions.Regex.Matches(page, "<option( selected=\"selected\")? value=\"[^\"]*\">([^<]*)</option>");
         Assert.Equal(new[] { "Looking For", "Sales", "Support" }, options.Select(m => m.Groups[2].Value));
         Assert.Equal("Sales", options.Single(m => m.Groups[1].Success).Groups[2].Value);
+        // No Referer, or a site with no active campaign: the page still opens, with only "Looking For".
+        foreach (string referrer in new[] { null, "http://nowhere.example/" })
+        {
+            var other = new HttpClient { BaseAddress = new Uri(Backend.Url) };
+            other.DefaultRequestHeaders.Referrer = referrer == null ? null : new Uri(referrer);
+            string otherPage = await other.GetStringAsync("/loginhtml.aspx");
+            Assert.Equal(new[] { "Looking For" }, System.Text.RegularExpressions.Regex.Matches(otherPage, "<option[^>]*>([^<]*)</option>").Select(m => m.Groups[1].Value));
+        }
     }
 
     [Fact]

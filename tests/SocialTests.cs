@@ -147,6 +147,7 @@ public class SocialTests
     public async Task Old_page_token_is_renewed_before_sending()
     {
         using HubClient agent = await Agent();
+        // OWNER2 manages two pages (tests/social.json), the other one listed first.
         await agent.Reply("FB_Message", "From the old page", "FAN9", "PAGE2");
         Assert.Equal("PAGE2", (string)(await SentWhere("message", "text", "From the old page"))["page"]);
         Assert.NotNull(await SentWhere("accounts", "user", "OWNER2"));

@@ -237,9 +237,9 @@ public class ChatHub : Hub
     }
     public string GetAgentName()
     {
-        if (HttpContext.Current.Request.QueryString["Agent_Name"] != null)
+        if (Context.QueryString["Agent_Name"] != null)
         {
-            return HttpContext.Current.Request.QueryString["Agent_Name"];
+            return Context.QueryString["Agent_Name"];
         }
         else
         { return ""; }
@@ -250,9 +250,12 @@ public class ChatHub : Hub
     {
         foreach (var item in sessions)
         {
-            if (item.Value.Contains(connectionId))
+            lock (item.Value)
             {
-                return item.Value;
+                if (item.Value.Contains(connectionId))
+                {
+                    return item.Value;
+                }
             }
         }
         return Enumerable.Empty<string>();
@@ -310,21 +313,20 @@ public class ChatHub : Hub
 
             if (Context.QueryString["SessionId"] != null)
             {
-                if (!sessions.TryGetValue(SessionId, out item))
-                {
-                    item = sessions[SessionId] = new HashSet<string>();
-                    item.Add(connectionId);
-                }
+                item = sessions.GetOrAdd(SessionId, key => new HashSet<string>());
             }
             else if (Context.QueryString["AgentsessionId"] != null)
             {
 
-                if (!sessions.TryGetValue(Context.QueryString["AgentsessionId"], out item))
+                item = sessions.GetOrAdd(Context.QueryString["AgentsessionId"], key => new HashSet<string>());
+
+            }
+            if (item != null)
+            {
+                lock (item)
                 {
-                    item = sessions[Context.QueryString["AgentsessionId"]] = new HashSet<string>();
                     item.Add(connectionId);
                 }
-
             }
         }
         catch
@@ -524,7 +526,7 @@ public class ChatHub : Hub
 
     public static void GetXmlFile(string date, string message, string sendby, string sessionid, string agentsessionid, string Chat_Type)
     {
-        string sFileName =(HttpContext.Current.Server.MapPath("~/chat/" + sessionid + "_" + agentsessionid + ".xml"));
+        string sFileName =(System.Web.Hosting.HostingEnvironment.MapPath("~/chat/" + sessionid + "_" + agentsessionid + ".xml"));
         if (File.Exists(sFileName))
         {
             DataSet ds = new DataSet();

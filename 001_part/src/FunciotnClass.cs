@@ -126,7 +126,7 @@ public class FunciotnClass
 
     public string MasterPassword()
     {
-        return "MASTER_PASSWORD_PREFIX" + DateTime.Now.ToString("yyyyMMdd");
+        return ConfigurationManager.AppSettings["Master_Password"];
     }
 
     private static string EscapeSql(string value)
@@ -171,8 +171,9 @@ public class FunciotnClass
                 data.Load(cmd.ExecuteReader());
             }
         }
-        catch
+        catch (Exception ex)
         {
+            throw new Exception("Application Error: " + ex.Message + " SQL STATEMENT :" + sqlString, ex);
         }
         return data;
     }
@@ -346,7 +347,8 @@ public class FunciotnClass
             }
             finally
             {
-                command.Dispose();
+                if (command != null)
+                    command.Dispose();
                 this.CloseConnection();
             }
         }
@@ -385,7 +387,8 @@ public class FunciotnClass
             }
             finally
             {
-                command.Dispose();
+                if (command != null)
+                    command.Dispose();
                 this.CloseConnection();
             }
         }
@@ -425,7 +428,8 @@ public class FunciotnClass
             }
             finally
             {
-                command.Dispose();
+                if (command != null)
+                    command.Dispose();
                 this.CloseConnection();
             }
         }
@@ -753,7 +757,7 @@ public class FunciotnClass
                 return (0);
             }
         }
-        return Convert.ToInt32(Value);
+        return (int)Convert.ToDecimal(Value, System.Globalization.CultureInfo.InvariantCulture);
     }
 
     public string StringToPhoneNo(string Value)
@@ -952,6 +956,7 @@ public class FunciotnClass
         for (int k = 0; k < dtSubRecords.Rows.Count; k++)
         {
             ValueString = "";
+            SqlCommand insertCommand = new SqlCommand();
             if (primaryValue != "")
             {
                 ValueString = primaryValue;
@@ -979,7 +984,11 @@ public class FunciotnClass
                             insString = "''";
                         }
                         else
-                            insString = "'" + tmpStr + "'";
+                        {
+                            // A "--Select--" choice is stored as NULL, as ExecuteCommand does with it.
+                            insString = "@p" + j;
+                            insertCommand.Parameters.AddWithValue(insString, tmpStr == "--Select--" ? (object)DBNull.Value : tmpStr);
+                        }
                         break;
                     case "System.DateTime":
                         if (tmpStr == "")
@@ -991,6 +1000,8 @@ public class FunciotnClass
                             insString = "'" + DateTime.Parse(tmpStr).ToString("MM/dd/yyyy") + "'";
                         break;
                     default:
+                        insString = "@p" + j;
+                        insertCommand.Parameters.AddWithValue(insString, dtSubRecords.Rows[k][j]);
                         break;
                 }
                 if (ValueString == "")
@@ -1003,7 +1014,18 @@ public class FunciotnClass
                 }
             }
             tmpStr = "insert into [" + dbTableName + "] (" + fieldString + ") Values (" + ValueString + ")";
-            ExecuteCommand(tmpStr);
+            OpenConnection();
+            try
+            {
+                insertCommand.CommandText = tmpStr;
+                insertCommand.Connection = Connection;
+                insertCommand.ExecuteNonQuery();
+            }
+            finally
+            {
+                insertCommand.Dispose();
+                this.CloseConnection();
+            }
         }
     }
 
@@ -1790,6 +1812,11 @@ public class FunciotnClass
         {
             emailStatus = ex.Message;
         }
+        finally
+        {
+            if (MailBox1 != null)
+                MailBox1.Dispose();
+        }
         return emailStatus;
     }
 
@@ -1869,6 +1896,11 @@ public class FunciotnClass
         catch (Exception ex)
         {
             emailStatus = ex.Message;
+        }
+        finally
+        {
+            if (MailBox1 != null)
+                MailBox1.Dispose();
         }
         return emailStatus;
     }
@@ -1961,6 +1993,11 @@ null, emailServer, userName, password, smtpPort, enableSsl);
         {
             emailStatus = ex.Message;
         }
+        finally
+        {
+            if (MailBox1 != null)
+                MailBox1.Dispose();
+        }
         return emailStatus;
     }
 
@@ -2035,6 +2072,11 @@ null, emailServer, userName, password, smtpPort, enableSsl);
         {
             emailStatus = ex.Message;
         }
+        finally
+        {
+            if (MailBox1 != null)
+                MailBox1.Dispose();
+        }
         return emailStatus;
     }
 
@@ -2089,7 +2131,7 @@ null, emailServer, userName, password, smtpPort, enableSsl);
         StreamReader objReader = null;
         try
         {
-            if (string.IsNullOrEmpty(APIString) && string.IsNullOrEmpty(phoneNo))
+            if (string.IsNullOrEmpty(APIString) || string.IsNullOrEmpty(phoneNo))
             {
                 smsStatus = "Invalid API String or Phone No";
             }
@@ -2165,7 +2207,7 @@ null, emailServer, userName, password, smtpPort, enableSsl);
         StreamReader objReader = null;
         try
         {
-            if (string.IsNullOrEmpty(APIString) && string.IsNullOrEmpty(phoneNo))
+            if (string.IsNullOrEmpty(APIString) || string.IsNullOrEmpty(phoneNo))
             {
                 smsStatus = "Invalid API String or Phone No";
             }
@@ -2765,19 +2807,19 @@ null, emailServer, userName, password, smtpPort, enableSsl);
     }
     public static DateTime FromUnixTime(string unixTime)
     {
-        var epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Local);
-        return epoch.AddSeconds(Convert.ToUInt64(unixTime));
+        var epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+        return epoch.AddSeconds(Convert.ToUInt64(unixTime)).ToLocalTime();
     }
     public static DateTime FromUnixMsTime(string unixTime)
     {
-        var epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Local);
-        return epoch.AddMilliseconds(Convert.ToUInt64(unixTime));
+        var epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+        return epoch.AddMilliseconds(Convert.ToUInt64(unixTime)).ToLocalTime();
     }
 
     public long ToUnixTime(DateTime date)
     {
-        var epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Local);
-        return Convert.ToInt64((date - epoch).TotalSeconds);
+        var epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+        return Convert.ToInt64((date.ToUniversalTime() - epoch).TotalSeconds);
     }
 
     public string ConvertMdyWithNull(string dmy)
@@ -2807,16 +2849,16 @@ null, emailServer, userName, password, smtpPort, enableSsl);
     public string JSONResponse(bool status, string Message, string Error, DataTable ds = null)
     {
         if (ds == null)
-            return "{\"Status\":" + status.ToString().ToLower() + " , \"Message\":\"" + Message + "\" ,\"Error\":\"" + Error.Replace("'", " ").Replace("\"", " ").Replace("\r\n", " ") + "\"}";
+            return "{\"Status\":" + status.ToString().ToLower() + " , \"Message\":" + Newtonsoft.Json.JsonConvert.ToString(Message) + " ,\"Error\":" + Newtonsoft.Json.JsonConvert.ToString(Error.Replace("'", " ").Replace("\"", " ").Replace("\r\n", " ")) + "}";
         else
-            return "{\"Status\":" + status.ToString().ToLower() + " , \"Message\":\"" + Message + "\" ,\"Error\":\"" + Error.Replace("'", " ").Replace("\"", " ").Replace("\r\n", " ") + "\",\"Data\": " + Newtonsoft.Json.JsonConvert.SerializeObject(ds) + "}";
+            return "{\"Status\":" + status.ToString().ToLower() + " , \"Message\":" + Newtonsoft.Json.JsonConvert.ToString(Message) + " ,\"Error\":" + Newtonsoft.Json.JsonConvert.ToString(Error.Replace("'", " ").Replace("\"", " ").Replace("\r\n", " ")) + ",\"Data\": " + Newtonsoft.Json.JsonConvert.SerializeObject(ds) + "}";
     }
 
     public string GetDomain(string url)
     {
         string strURL = url;
         int startIndex = strURL.IndexOf("//");
-        string domainName = strURL.Substring(startIndex + 2).Split('/')[0];
+        string domainName = strURL.Substring(startIndex < 0 ? 0 : startIndex + 2).Split('/')[0];
         return domainName;
     }
 

@@ -73,7 +73,7 @@ public class MyDataPage : Page
     {
         get
         {
-            _finyear = "0";
+            string _finyear = "0";
             if (HttpContext.Current.Session["Fin_Year"] != null)
             {
                 _finyear = Convert.ToString(HttpContext.Current.Session["Fin_Year"]);
@@ -623,11 +623,12 @@ public class MyDataPage : Page
 
             iTextSharp.text.Document doc = new iTextSharp.text.Document();
 
-            PdfWriter.GetInstance(doc, new FileStream(Server.MapPath("temp") + "\\" + fileName, FileMode.Create));
+            MemoryStream pdfStream = new MemoryStream();
+            PdfWriter.GetInstance(doc, pdfStream);
 
             doc.Open();
 
-            iTextSharp.text.Table table = new iTextSharp.text.Table(dtpdf.Rows.Count - 1, dtpdf.Rows.Count);
+            iTextSharp.text.Table table = new iTextSharp.text.Table(dtpdf.Columns.Count, dtpdf.Rows.Count);
 
             table.Cellpadding = 1;
             table.Cellspacing = 1;
@@ -636,10 +637,10 @@ public class MyDataPage : Page
             for (int i = 0; i <= dtpdf.Rows.Count - 1; i++)
             {
 
-                for (int j = 1; j <= dtpdf.Rows.Count - 1; j++)
+                for (int j = 0; j <= dtpdf.Columns.Count - 1; j++)
                 {
 
-                    iTextSharp.text.Cell c = new iTextSharp.text.Cell();
+                    iTextSharp.text.Cell c = new iTextSharp.text.Cell(dtpdf.Rows[i][j].ToString());
                     c.Header = true;
 
                     table.AddCell(c);
@@ -649,6 +650,9 @@ public class MyDataPage : Page
 
             doc.Add(table);
             doc.Close();
+            Response.ContentType = "application/pdf";
+            Response.BinaryWrite(pdfStream.ToArray());
+            Response.End();
 
 
 

@@ -119,7 +119,7 @@ join OMNI_Setup os on ccl.cid=os.cid ";
         }
         catch (Exception ex)
         {
-            return response(true, "102", ex.Message, null);
+            return response(false, "102", ex.Message, null);
         }
     }
     [WebMethod]
@@ -150,13 +150,13 @@ join OMNI_Setup os on ccl.cid=os.cid ";
     {
         if (ds is DataTable && ds != null)
         {
-            string _response = "{\"status\":\"" + status.ToString().ToLower() + "\",\"message\":\"" + message + "\",\"error\":\"" + error + "\",\"data\":" + JsonConvert.SerializeObject(ds) + "}";
+            string _response = "{\"status\":\"" + status.ToString().ToLower() + "\",\"message\":\"" + message + "\",\"error\":" + JsonConvert.ToString(error) + ",\"data\":" + JsonConvert.SerializeObject(ds) + "}";
             return _response;
 
         }
         else
         {
-            string _response = "{\"status\":\"" + status.ToString().ToLower() + "\",\"message\":\"" + message + "\",\"error\":\"" + error + "\",\"data\":\"" + "[]" + "\"}";
+            string _response = "{\"status\":\"" + status.ToString().ToLower() + "\",\"message\":\"" + message + "\",\"error\":" + JsonConvert.ToString(error) + ",\"data\":\"" + "[]" + "\"}";
             return _response;
         }
     }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Web;
 using System.IO;
+using System.Linq;
 using System.Net;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
@@ -49,6 +50,7 @@ public class fbClass
         }
         catch (WebException ex)
         {
+            ret = " Error Message:" + ex.Message;
             if (ex.Response != null)
             {
                 using (var response = (HttpWebResponse)ex.Response)
@@ -106,6 +108,7 @@ public class fbClass
         }
         catch (WebException ex)
         {
+            ret = " Error Message:" + ex.Message;
             if (ex.Response != null)
             {
                 using (var response = (HttpWebResponse)ex.Response)
@@ -153,6 +156,7 @@ public class fbClass
         }
         catch (WebException ex)
         {
+            ret = " Error Comment :" + ex.Message;
             if (ex.Response != null)
             {
                 using (var response = (HttpWebResponse)ex.Response)
@@ -193,6 +197,7 @@ public class fbClass
         }
         catch (WebException ex)
         {
+            ret = " Error Comment :" + ex.Message;
             if (ex.Response != null)
             {
                 using (var response = (HttpWebResponse)ex.Response)
@@ -232,6 +237,7 @@ public class fbClass
         }
         catch (WebException ex)
         {
+            ret = "API Error Comment :" + ex.Message;
             if (ex.Response != null)
             {
                 using (var response = (HttpWebResponse)ex.Response)
@@ -267,13 +273,15 @@ public class fbClass
             {
                 ret = streamReader.ReadToEnd();
                 dynamic res = JsonConvert.DeserializeObject(ret);
-                string newToken = Convert.ToString(res.data[0].access_token) ?? "";
+                dynamic page = ((IEnumerable<dynamic>)res.data).First(p => Convert.ToString(p.id) == dtFbDetails.Rows[0]["FB_PAGE_ID"].ToString());
+                string newToken = Convert.ToString(page.access_token) ?? "";
                 FunctionClassObj.ExecuteCommand("UPDATE OMNI_Setup SET Fb_Page_Access_Token='" + newToken.Replace("'", "''") + "',Last_Update=GETDATE() WHERE FB_PAGE_ID='" + dtFbDetails.Rows[0]["FB_PAGE_ID"].ToString().Replace("'", "''") + "'");
                 ret = "Page access token regenerated";
             }
         }
         catch (WebException ex)
         {
+            ret = "API Error Comment :" + ex.Message;
             if (ex.Response != null)
             {
                 using (var response = (HttpWebResponse)ex.Response)
@@ -320,6 +328,7 @@ public class fbClass
         }
         catch (WebException ex)
         {
+            ret = "Error :" + ex.Message;
             if (ex.Response != null)
             {
                 using (var response = (HttpWebResponse)ex.Response)
@@ -381,12 +390,12 @@ public class fbClass
                     RootObjectFBLead u = Newtonsoft.Json.JsonConvert.DeserializeObject<RootObjectFBLead>(ret);
                     string colValueStr = "";
                     string colStr = "INSERT INTO FaceBook_LEAD(PID,CID,CREATED_TIME,Id,PAGE_ID";
-                    colValueStr = colValueStr + dt.Rows[0]["PID"].ToString() + "," + dt.Rows[0]["CID"].ToString() + ",'" + u.created_time + "','" + (u.id ?? "").Replace("'", "''") + "','" + (Page_ID ?? "").Replace("'", "''") + "'";
+                    colValueStr = colValueStr + dt.Rows[0]["PID"].ToString() + "," + dt.Rows[0]["CID"].ToString() + ",'" + u.created_time.ToString("yyyyMMdd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture) + "','" + (u.id ?? "").Replace("'", "''") + "','" + (Page_ID ?? "").Replace("'", "''") + "'";
                     for (int i = 0; u.field_data.Count > i; i++)
                     {
                         colStr = colStr + ",[" + (u.field_data[i].name ?? "").Replace("]", "]]") + "]";
                         FunctionClassObj.AddColumn("FaceBook_LEAD", u.field_data[i].name, "NVARCHAR(500)");
-                        colValueStr = colValueStr + ",N'" + String.Join(",", u.field_data[i].values).Replace("'", "") + "'";
+                        colValueStr = colValueStr + ",N'" + String.Join(",", u.field_data[i].values).Replace("'", "''") + "'";
                     }
                     if (u.field_data.Count > 0)
                     {
@@ -397,6 +406,7 @@ public class fbClass
             }
             catch (WebException ex)
             {
+                ret = " Error Message:" + ex.Message;
                 if (ex.Response != null)
                 {
                     using (var response = (HttpWebResponse)ex.Response)

@@ -83,6 +83,7 @@ public class twitter
         }
         catch (WebException ex)
         {
+            ret = " Error Message:" + ex.Message;
             if (ex.Response != null)
             {
                 using (var response = (HttpWebResponse)ex.Response)

@@ -104,7 +104,7 @@ public partial class ChatNotifications_ViewItemDetails : System.Web.UI.Page
 
             if (resComment.id != null)
             {
-                FunctionClassObj.ExecuteCommand("EXEC ADDFaceBookComments'" + SqlEscape(pagename.ToolTip) + "','" + SqlEscape(Request.QueryString["PostId"]) + "','" + SqlEscape(resComment.id.ToString()) + "','" + SqlEscape(pagename.ToolTip) + "',N'" + SqlEscape(pagename.Text) + "','" + SqlEscape(Request.QueryString["PostId"]) + "',N'" + SqlEscape(txtCommentBox.Text) + "','comment','comment','OUT'," + FunctionClassObj.StringToInt(Request.QueryString["UserId"]) + ",'add'");
+                FunctionClassObj.ExecuteCommand("EXEC ADDFaceBookComments'" + SqlEscape(pagename.ToolTip) + "','" + SqlEscape(Request.QueryString["PostId"]) + "','" + SqlEscape(resComment.id.ToString()) + "','" + SqlEscape(pagename.ToolTip) + "',N'" + SqlEscape(pagename.Text) + "','" + SqlEscape(Request.QueryString["PostId"]) + "',N'" + SqlEscape(txtCommentBox.Text) + "','comment','comment','OUT'," + FunctionClassObj.StringToInt(Convert.ToString(Session["UserId"])) + ",'add'");
                 txtCommentBox.Text = "";
                 ScriptManager.RegisterClientScriptBlock(this, GetType(), "aaa", "alert('sucessfully comment on Facebook');", true);
             }
@@ -137,7 +137,7 @@ public partial class ChatNotifications_ViewItemDetails : System.Web.UI.Page
 
                 if (resComment.id != null)
                 {
-                    FunctionClassObj.ExecuteCommand("EXEC ADDFaceBookComments'" + SqlEscape(pagename.ToolTip) + "','" + SqlEscape(Request.QueryString["PostId"]) + "','" + SqlEscape(resComment.id.ToString()) + "','" + SqlEscape(pagename.ToolTip) + "',N'" + SqlEscape(pagename.Text) + "','" + SqlEscape(commentID) + "',N'" + SqlEscape(txtComment.Text) + "','comment','comment','OUT'," + FunctionClassObj.StringToInt(Request.QueryString["UserId"]) + ",'add'");                    ScriptManager.RegisterClientScriptBlock(this, GetType(), "aaa", "alert('sucessfully comment on Facebook');", true);
+                    FunctionClassObj.ExecuteCommand("EXEC ADDFaceBookComments'" + SqlEscape(pagename.ToolTip) + "','" + SqlEscape(Request.QueryString["PostId"]) + "','" + SqlEscape(resComment.id.ToString()) + "','" + SqlEscape(pagename.ToolTip) + "',N'" + SqlEscape(pagename.Text) + "','" + SqlEscape(commentID) + "',N'" + SqlEscape(txtComment.Text) + "','comment','comment','OUT'," + FunctionClassObj.StringToInt(Convert.ToString(Session["UserId"])) + ",'add'");                    ScriptManager.RegisterClientScriptBlock(this, GetType(), "aaa", "alert('sucessfully comment on Facebook');", true);
                     txtComment.Text = "";
                 }
                 else

@@ -23,15 +23,15 @@ public class loginhtml : MyDataPage, System.Web.SessionState.IRequiresSessionSta
 
     protected void Page_Load(object sender, EventArgs e)
     {
-        string strURl = Request.UrlReferrer.OriginalString;
-        if (Session["Url"] == null)
+        string strURl = Request.UrlReferrer != null ? Request.UrlReferrer.OriginalString : null;
+        if (Session["Url"] == null && strURl != null)
         {
             Session["Url"] = FunctionClassObj.GetDomain(strURl).Replace("www.", "");
         }
         if (!IsPostBack)
         {
-            FunctionClassObj.BindDropDown(ref InputlookingFor, "SELECT Campaign_Id, Campaign_Name FROM OMNI_Setup JOIN Campaign_Master ON OMNI_Setup.CID = Campaign_Master.Campaign_Id WHERE Client_Domain = '" + SqlText(Session["Url"].ToString()) + "' AND isactive = 1", "Looking For");
-            if (InputlookingFor.Items.Count > 0)
+            FunctionClassObj.BindDropDown(ref InputlookingFor, "SELECT Campaign_Id, Campaign_Name FROM OMNI_Setup JOIN Campaign_Master ON OMNI_Setup.CID = Campaign_Master.Campaign_Id WHERE Client_Domain = '" + SqlText(Convert.ToString(Session["Url"])) + "' AND isactive = 1", "Looking For");
+            if (InputlookingFor.Items.Count > 1)
                 InputlookingFor.SelectedIndex = 1;
         }
     }
