@@ -78,13 +78,19 @@ public class ChatTests
         return File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "../../../../site/chat/" + session + "_A1.xml"));
     }
 
+    // The login page's "Looking For" options; group 1 marks the selected one, group 2 is the text.
+    static System.Text.RegularExpressions.MatchCollection Options(string page)
+    {
+        return System.Text.RegularExpressions.Regex.Matches(page, "<option( selected=\"selected\")? value=\"[^\"]*\">([^<]*)</option>");
+    }
+
     [Fact]
     public async Task J5_login_page_lists_the_sites_active_campaigns()
     {
         var browser = new HttpClient { BaseAddress = new Uri(Backend.Url) };
         browser.DefaultRequestHeaders.Referrer = new Uri(Site);
         string page = await browser.GetStringAsync("/loginhtml.aspx");
-        var options = System.Text.RegularExpressions.Regex.Matches(page, "<option( selected=\"selected\")? value=\"[^\"]*\">([^<]*)</option>");
+        var options = Options(page);
         Assert.Equal(new[] { "Looking For", "Sales", "Support" }, options.Select(m => m.Groups[2].Value));
         Assert.Equal("Sales", options.Single(m => m.Groups[1].Success).Groups[2].Value);
         // No Referer, or a site with no active campaign: the page still opens, with only "Looking For".
@@ -92,8 +98,7 @@ public class ChatTests
         {
             var other = new HttpClient { BaseAddress = new Uri(Backend.Url) };
             other.DefaultRequestHeaders.Referrer = referrer == null ? null : new Uri(referrer);
-            string otherPage = await other.GetStringAsync("/loginhtml.aspx");
-            Assert.Equal(new[] { "Looking For" }, System.Text.RegularExpressions.Regex.Matches(otherPage, "<option[^>]*>([^<]*)</option>").Select(m => m.Groups[1].Value));
+            Assert.Equal(new[] { "Looking For" }, Options(await other.GetStringAsync("/loginhtml.aspx")).Select(m => m.Groups[2].Value));
         }
     }
 
