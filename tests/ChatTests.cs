@@ -85,7 +85,7 @@ public class ChatTests
     }
 
     [Fact]
-    public async Task J5_login_page_lists_the_sites_active_campaigns()
+    public async Task Login_page_lists_the_sites_active_campaigns()
     {
         var browser = new HttpClient { BaseAddress = new Uri(Backend.Url) };
         browser.DefaultRequestHeaders.Referrer = new Uri(Site);
@@ -103,7 +103,7 @@ public class ChatTests
     }
 
     [Fact]
-    public async Task J6_BindDropDown_returns_the_campaigns_as_json()
+    public async Task BindDropDown_returns_the_campaigns_as_json()
     {
         JObject answer = JObject.Parse(await PageMethod(await Browser(), "BindDropDown", ""));
         Assert.Equal("101", (string)answer["Message"]);
@@ -112,7 +112,7 @@ public class ChatTests
     }
 
     [Fact]
-    public async Task J7_StartChat_registers_the_visitor_once()
+    public async Task StartChat_registers_the_visitor_once()
     {
         Backend.Exec("DELETE FROM Client_chat_Login");
         HttpClient browser = await Browser();
@@ -134,7 +134,7 @@ public class ChatTests
     }
 
     [Fact]
-    public async Task J14_agent_connects_and_on_reconnect_its_visitors_get_ConnectionUpdate()
+    public async Task Agent_connects_and_on_reconnect_its_visitors_get_ConnectionUpdate()
     {
         using Chat chat = await Chat.Open("S14");
         Assert.Equal("alice", Backend.Query("SELECT Agent_name FROM Chat_Mapping_Master WHERE AgentSessionid = 'A1'").Rows[0][0]);
@@ -144,7 +144,7 @@ public class ChatTests
     }
 
     [Fact]
-    public async Task J15_visitor_connects_and_on_reconnect_its_agent_gets_ConnectionUpdate()
+    public async Task Visitor_connects_and_on_reconnect_its_agent_gets_ConnectionUpdate()
     {
         using Chat chat = await Chat.Open("S15");
         Assert.Equal(chat.Visitor.Id, Backend.Query("SELECT Connection_id FROM Client_chat_Login WHERE Sessionid = 'S15'").Rows[0][0]);
@@ -154,7 +154,7 @@ public class ChatTests
     }
 
     [Fact]
-    public async Task J16_first_message_assigns_the_agent_and_is_delivered_and_stored()
+    public async Task First_message_assigns_the_agent_and_is_delivered_and_stored()
     {
         using Chat chat = await Chat.Open("S16");
         await chat.Say("hello");
@@ -179,7 +179,7 @@ public class ChatTests
     }
 
     [Fact]
-    public async Task J17_no_agent_answers_busy_and_the_mail_stops_at_the_licence_check()
+    public async Task No_agent_answers_busy_and_the_mail_stops_at_the_licence_check()
     {
         Backend.Exec("DELETE FROM Email_Log");
         using Chat chat = await Chat.Open("S17", agent: false);
@@ -192,7 +192,7 @@ public class ChatTests
     }
 
     [Fact]
-    public async Task J18_later_messages_go_to_the_assigned_agent()
+    public async Task Later_messages_go_to_the_assigned_agent()
     {
         using Chat chat = await Chat.Open("S18");
         await chat.Say("hello");
@@ -203,7 +203,7 @@ public class ChatTests
     }
 
     [Fact]
-    public async Task J19_closing_moves_the_login_to_the_log()
+    public async Task Closing_moves_the_login_to_the_log()
     {
         using Chat chat = await Chat.Open("S19");
         await chat.Say("chat closed by client !");
@@ -212,7 +212,7 @@ public class ChatTests
     }
 
     [Fact]
-    public async Task J20_agent_reply_reaches_the_visitor()
+    public async Task Agent_reply_reaches_the_visitor()
     {
         using Chat chat = await Chat.Open("S20");
         await chat.Agent.Reply("CHAT", "hi there", "S20", chat.Visitor.Id);
@@ -221,7 +221,7 @@ public class ChatTests
     }
 
     [Fact]
-    public async Task J21_supervisor_message_reaches_the_agent()
+    public async Task Supervisor_message_reaches_the_agent()
     {
         using Chat chat = await Chat.Open("S21");
         using HubClient sam = await HubClient.Connect(("Agent_Name", "sam"));
@@ -231,7 +231,7 @@ public class ChatTests
     }
 
     [Fact]
-    public async Task J22_agent_typing_reaches_the_visitor()
+    public async Task Agent_typing_reaches_the_visitor()
     {
         using Chat chat = await Chat.Open("S22");
         await chat.Agent.Hub.Invoke("SendTypingNotiFicationToClient", chat.Visitor.Id, chat.Agent.Id, "alice", "CHAT");
@@ -239,7 +239,7 @@ public class ChatTests
     }
 
     [Fact]
-    public async Task J23_visitor_typing_reaches_the_agent()
+    public async Task Visitor_typing_reaches_the_agent()
     {
         using Chat chat = await Chat.Open("S23");
         await chat.Visitor.Hub.Invoke("OnetoOneAgentKeyPress", "typ", chat.Visitor.Id, "S23", "A1", "CHAT", "", chat.Agent.Id, "7");
@@ -247,7 +247,7 @@ public class ChatTests
     }
 
     [Fact]
-    public async Task J24_agent_disposes_the_chat()
+    public async Task Agent_disposes_the_chat()
     {
         using Chat chat = await Chat.Open("S24");
         await chat.Agent.Hub.Invoke("ChatDisposeByAgent", chat.Visitor.Id, "S24", "A1", chat.Agent.Id);

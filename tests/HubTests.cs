@@ -1,7 +1,7 @@
 public class HubTests
 {
     [Fact]
-    public async Task J25_OnetoMany_reaches_every_client()
+    public async Task OnetoMany_reaches_every_client()
     {
         using HubClient ann = await HubClient.Connect();
         using HubClient ben = await HubClient.Connect();

@@ -3,14 +3,14 @@ using Newtonsoft.Json.Linq;
 public class SiteTests
 {
     [Fact]
-    public async Task J1_ChatMonitoring_page_opens()
+    public async Task ChatMonitoring_page_opens()
     {
         string page = await Backend.Http.GetStringAsync("/ChatMonitoring.aspx");
         Assert.Contains("id=\"form1\"", page);
     }
 
     [Fact]
-    public async Task J2_test_page_opens()
+    public async Task Test_page_opens()
     {
         string page = await Backend.Http.GetStringAsync("/test.aspx");
         Assert.Contains("id=\"form1\"", page);
@@ -35,7 +35,7 @@ public class SiteTests
     }
 
     [Fact]
-    public async Task J3_GetAgentDetail_lists_live_chats_per_agent()
+    public async Task GetAgentDetail_lists_live_chats_per_agent()
     {
         LiveChats();
         JArray all = await Service("GetAgentDetail");
@@ -49,7 +49,7 @@ public class SiteTests
     }
 
     [Fact]
-    public async Task J4_GetAgentStatusDetail_counts_each_agents_chats()
+    public async Task GetAgentStatusDetail_counts_each_agents_chats()
     {
         LiveChats();
         JArray all = await Service("GetAgentStatusDetail");
@@ -68,7 +68,7 @@ public class SiteTests
     }
 
     [Fact]
-    public async Task J8_linkedincallback_logs_body_and_headers()
+    public async Task Linkedincallback_logs_body_and_headers()
     {
         var request = new HttpRequestMessage(HttpMethod.Post, "/linkedincallback.aspx?CID=5&USR=u42") { Content = new StringContent("{\"lead\":\"it's new\"}", System.Text.Encoding.UTF8, "application/json") };
         request.Headers.Add("X-Li-Signature", "abc");

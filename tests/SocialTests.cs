@@ -40,7 +40,7 @@ public class SocialTests
     }
 
     [Fact]
-    public async Task J9_posts_page_lists_published_posts_newest_first()
+    public async Task Posts_page_lists_published_posts_newest_first()
     {
         Backend.Exec("UPDATE Facebook_Comments SET IsSeen = 0 WHERE Comment_Id IN ('P1_C1', 'P1_C2')");
         string page = await Backend.Http.GetStringAsync("/fbposts.aspx");
@@ -53,7 +53,7 @@ public class SocialTests
     }
 
     [Fact]
-    public async Task J10_post_page_shows_comments_replies_likers_and_marks_them_seen()
+    public async Task Post_page_shows_comments_replies_likers_and_marks_them_seen()
     {
         Backend.Exec("UPDATE Facebook_Comments SET IsSeen = 0 WHERE Comment_Id IN ('P1_C1', 'P1_C2')");
         string page = await Backend.Http.GetStringAsync(Detail("P1"));
@@ -68,7 +68,7 @@ public class SocialTests
     }
 
     [Fact]
-    public async Task J11_posting_a_comment_sends_and_stores_it()
+    public async Task Posting_a_comment_sends_and_stores_it()
     {
         string page = await Backend.Http.GetStringAsync(Detail("P1"));
         string answer = await PostBack(page, "postComment", ("txtCommentBox", "Great news"));
@@ -94,7 +94,7 @@ public class SocialTests
     }
 
     [Fact]
-    public async Task J12_replying_to_a_comment()
+    public async Task Replying_to_a_comment()
     {
         string page = await Backend.Http.GetStringAsync(Detail("P1"));
         string item = Regex.Match(page, "When do you open\\?</span>\\s*<a id=\"rptcomment_(ctl\\d+)_lnkDeleteCmt").Groups[1].Value;
@@ -106,7 +106,7 @@ public class SocialTests
     }
 
     [Fact]
-    public async Task J13_deleting_a_reply_and_a_comment()
+    public async Task Deleting_a_reply_and_a_comment()
     {
         string page = await Backend.Http.GetStringAsync(Detail("P2"));
         string reply = Regex.Match(page, "More spam</span>\\s*<a id=\"(rptcomment_ctl\\d+_rptChildComment_\\d+_ctl\\d+)_lnkchlDeleteCmt").Groups[1].Value;
@@ -131,7 +131,7 @@ public class SocialTests
     }
 
     [Fact]
-    public async Task J20_agent_replies_on_Messenger_comments_and_Twitter()
+    public async Task Agent_replies_on_Messenger_comments_and_Twitter()
     {
         using HubClient agent = await Agent();
         await agent.Reply("FB_Message", "Hello from the shop", "FAN9", "PAGE1");
@@ -155,7 +155,7 @@ public class SocialTests
     }
 
     [Fact]
-    public async Task J22_agent_typing_on_Messenger_and_Twitter()
+    public async Task Agent_typing_on_Messenger_and_Twitter()
     {
         using HubClient agent = await Agent();
         await agent.Hub.Invoke("SendTypingNotiFicationToClient", "PAGE1", "FAN7", "alice", "FB_Message");
@@ -171,7 +171,7 @@ public class SocialTests
     }
 
     [Fact]
-    public async Task J26_Messenger_message_reaches_the_agent()
+    public async Task Messenger_message_reaches_the_agent()
     {
         using HubClient agent = await Agent();
         Assert.True((await Webhook("FAN9", "Is it open?")).IsSuccessStatusCode);
