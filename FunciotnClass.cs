@@ -80,7 +80,7 @@ public class FunciotnClass
         {
             if (ConfigurationManager.AppSettings["Developed_By"] != null)
             {
-                lsDevelopedBy = ConfigurationManager.AppSettings["Developed_By"].ToString();
+                lsDevelopedBy = ConfigurationManager.AppSettings["Developed_By"];
             }
         }
         catch { lsDevelopedBy = "Vendor Name"; }
@@ -94,7 +94,7 @@ public class FunciotnClass
         {
             if (ConfigurationManager.AppSettings["Software_Version"] != null)
             {
-                lsSoftwareVersion = ConfigurationManager.AppSettings["Software_Version"].ToString();
+                lsSoftwareVersion = ConfigurationManager.AppSettings["Software_Version"];
             }
         }
         catch { lsSoftwareVersion = "CCS 2.0.0.5"; }
@@ -108,7 +108,7 @@ public class FunciotnClass
         {
             if (ConfigurationManager.AppSettings["Developed_By_Website"] != null)
             {
-                lsDevelopedByWebsite = ConfigurationManager.AppSettings["Developed_By_Website"].ToString();
+                lsDevelopedByWebsite = ConfigurationManager.AppSettings["Developed_By_Website"];
             }
         }
         catch { lsDevelopedByWebsite = "http://www.vendor.example"; }
@@ -318,17 +318,17 @@ public class FunciotnClass
         if (!sqlString.Contains("Save_Script"))
             sqlString = sqlString.Replace("'--Select--'", "NULL");
 
-        bool blnDeadlock = false;
-        int versionlogId = -1;
+        bool blnExecuted = false;
+        int affectedRows = -1;
         Random randNum = new Random(); //Instantiate Random Number Generator
-        while (!blnDeadlock)
+        while (!blnExecuted)
         {
             try
             {
                 OpenConnection();
                 command = new SqlCommand(sqlString, Connection);
-                versionlogId = Convert.ToInt32(command.ExecuteNonQuery());
-                blnDeadlock = true;
+                affectedRows = command.ExecuteNonQuery();
+                blnExecuted = true;
             }
             catch (SqlException sqlException)
             {
@@ -353,22 +353,22 @@ public class FunciotnClass
             }
         }
 
-        return versionlogId;
+        return affectedRows;
     }
 
     public int ExecuteScalar(string sqlString)
     {
-        bool blnDeadlock = false;
-        int versionlogId = -1;
+        bool blnExecuted = false;
+        int resValue = -1;
         Random randNum = new Random();
-        while (!blnDeadlock)
+        while (!blnExecuted)
         {
             try
             {
                 OpenConnection();
                 command = new SqlCommand(sqlString, Connection);
-                versionlogId = Convert.ToInt32(command.ExecuteScalar());
-                blnDeadlock = true;
+                resValue = Convert.ToInt32(command.ExecuteScalar());
+                blnExecuted = true;
             }
             catch (SqlException sqlException)
             {
@@ -393,15 +393,15 @@ public class FunciotnClass
             }
         }
 
-        return versionlogId;
+        return resValue;
     }
 
     public string ExecuteScalarString(string sqlString)
     {
-        bool blnDeadlock = false;
+        bool blnExecuted = false;
         string resString = string.Empty;
         Random randNum = new Random();
-        while (!blnDeadlock)
+        while (!blnExecuted)
         {
             try
             {
@@ -409,7 +409,7 @@ public class FunciotnClass
                 command = new SqlCommand(sqlString, Connection);
                 command.CommandTimeout = 0;
                 resString = Convert.ToString(command.ExecuteScalar());
-                blnDeadlock = true;
+                blnExecuted = true;
             }
             catch (SqlException sqlException)
             {
@@ -947,10 +947,10 @@ public class FunciotnClass
         {
             if (fieldString == "")
             {
-                fieldString = "[" + dtSubRecords.Columns[i].ColumnName.ToString() + "]";
+                fieldString = "[" + dtSubRecords.Columns[i].ColumnName + "]";
             }
             else
-                fieldString = fieldString + ", [" + dtSubRecords.Columns[i].ColumnName.ToString() + "]";
+                fieldString = fieldString + ", [" + dtSubRecords.Columns[i].ColumnName + "]";
         }
 
         for (int k = 0; k < dtSubRecords.Rows.Count; k++)
@@ -1215,7 +1215,7 @@ public class FunciotnClass
         {
             foreach (ListItem li in lst.Items)
             {
-                if (li.Value.ToString() == s)
+                if (li.Value == s)
                 {
                     li.Selected = true;
                 }
@@ -2856,10 +2856,8 @@ null, emailServer, userName, password, smtpPort, enableSsl);
 
     public string GetDomain(string url)
     {
-        string strURL = url;
-        int startIndex = strURL.IndexOf("//");
-        string domainName = strURL.Substring(startIndex < 0 ? 0 : startIndex + 2).Split('/')[0];
-        return domainName;
+        int startIndex = url.IndexOf("//");
+        return url.Substring(startIndex < 0 ? 0 : startIndex + 2).Split('/')[0];
     }
 
     public static string Encrypt(string input, string key)
