@@ -571,7 +571,7 @@ public class MyDataPage : Page
                     Response.ContentType = "application/vnd.text";
                     for (int k = 0; k <= gridViewToExport.Columns.Count - 1; k++)
                     {
-                        sb.Append(gridViewToExport.Columns[k].HeaderText.ToString().Replace("&nbsp;", " "));
+                        sb.Append(gridViewToExport.Columns[k].HeaderText.Replace("&nbsp;", " "));
                         if (k != gridViewToExport.Columns.Count - 1)
                         {
                             sb.Append(",");
@@ -772,9 +772,7 @@ public class MyDataPage : Page
 
     public string ReturnDrCr(string Amount)
     {
-        decimal  _Tamount;
-        _Tamount = 0;
-        _Tamount = FunctionClassObj.StringToDecimal(Amount);
+        decimal _Tamount = FunctionClassObj.StringToDecimal(Amount);
         if (_Tamount > 0)
             { return Convert.ToString(_Tamount) + " Dr"; }
         else if (_Tamount < 0)
@@ -789,15 +787,14 @@ public class MyDataPage : Page
         int startIndex, endIndex;
         int pagerSpan = 5;
         //Calculate the Start and End Index of pages to be displayed.
-        int dblPageCount = (int)Math.Ceiling((double)((decimal)recordCount / pageSize));
-        int pageCount = (int)(dblPageCount);
+        int pageCount = (int)Math.Ceiling((double)((decimal)recordCount / pageSize));
         startIndex = currentPage > 1 && currentPage + pagerSpan - 1 < pagerSpan ? currentPage : 1;
         endIndex = pageCount > pagerSpan ? pagerSpan : pageCount;
         if (currentPage > pagerSpan % 2)
         {
             if (currentPage == 2)
             {
-                endIndex = 5;
+                endIndex = pagerSpan;
             }
             else
             {
@@ -884,9 +881,8 @@ public class MyDataPage : Page
             HttpContext.Current.ApplicationInstance.Response.AddHeader("content-disposition", string.Format("attachment; filename={0}", filename));
             HttpContext.Current.ApplicationInstance.Response.ContentType = "application/ms-excel";
 
-            DataTable dtEmployee = dt;
             string str = string.Empty;
-            foreach (DataColumn dtcol in dtEmployee.Columns)
+            foreach (DataColumn dtcol in dt.Columns)
             {
                 HttpContext.Current.ApplicationInstance.Response.Write(str + dtcol.ColumnName);
                 str = "\t";
@@ -894,11 +890,11 @@ public class MyDataPage : Page
             HttpContext.Current.ApplicationInstance.Response.Write("\n");
 
 
-            foreach (DataRow dr in dtEmployee.Rows)
+            foreach (DataRow dr in dt.Rows)
             {
                 str = "";
                 
-                for (int j = 0; j < dtEmployee.Columns.Count; j++)
+                for (int j = 0; j < dt.Columns.Count; j++)
                 {
                     HttpContext.Current.ApplicationInstance.Response.Write(str + Convert.ToString(dr[j]));
                     str = "\t";
