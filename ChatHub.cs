@@ -526,7 +526,7 @@ public class ChatHub : Hub
 
     public static void GetXmlFile(string date, string message, string sendby, string sessionid, string agentsessionid, string Chat_Type)
     {
-        string sFileName =(System.Web.Hosting.HostingEnvironment.MapPath("~/chat/" + sessionid + "_" + agentsessionid + ".xml"));
+        string sFileName = System.Web.Hosting.HostingEnvironment.MapPath("~/chat/" + sessionid + "_" + agentsessionid + ".xml");
         if (File.Exists(sFileName))
         {
             DataSet ds = new DataSet();

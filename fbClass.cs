@@ -335,8 +335,7 @@ public class fbClass
                 {
                     using (var data = new StreamReader(response.GetResponseStream()))
                     {
-                        String text = data.ReadToEnd();
-                        ret = "API ERROR:" + text;
+                        ret = "API ERROR:" + data.ReadToEnd();
                     }
                 }
             }

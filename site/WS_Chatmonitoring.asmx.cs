@@ -94,8 +94,8 @@ public class WS_ChatMonitoring : System.Web.Services.WebService
     {
         try
         {
-            string cnnStr1 = HttpContext.Current.Request.QueryString["Username"];
-            if (cnnStr1 != null)
+            string userName = HttpContext.Current.Request.QueryString["Username"];
+            if (userName != null)
             {
 
                 strQuery = @" select ROW_NUMBER() over(partition by cmm.agent_name order by cmm.agent_name) SrNo, cmm.Agent_name AgentName, cmm.AgentSessionid, cmm.Sessionid, convert(varchar(5), DateDiff(s, cmm.createdate, GETDATE()) / 3600) + ':' +
@@ -103,7 +103,7 @@ convert(varchar(5), DateDiff(s, cmm.createdate, GETDATE()) % 3600 / 60) + ':' + 
 ccl.Name, ccl.Connection_id ClientConnectionId, cmm.Agent_Connectionid AgentConnectionId,os.pid
 from Chat_Mapping_Master cmm
 join Client_chat_Login ccl on cmm.Sessionid = ccl.Sessionid 
-join OMNI_Setup os on ccl.cid=os.cid  where cmm.Agent_Name='" + cnnStr1.Replace("'", "''") + "'";
+join OMNI_Setup os on ccl.cid=os.cid  where cmm.Agent_Name='" + userName.Replace("'", "''") + "'";
             }
             else
             {
@@ -130,7 +130,7 @@ join OMNI_Setup os on ccl.cid=os.cid ";
             if (HttpContext.Current.Request.QueryString["Username"] != null)
             {
                 strQuery = "select Agent_name, sum(case when Sessionid is null then 0 else 1 end) " +
-                           "ClientsActive from Chat_Mapping_Master where agent_name = '" + HttpContext.Current.Request.QueryString["Username"].ToString().Replace("'", "''") + "' group by Agent_name";
+                           "ClientsActive from Chat_Mapping_Master where agent_name = '" + HttpContext.Current.Request.QueryString["Username"].Replace("'", "''") + "' group by Agent_name";
             }
             else
             {
@@ -148,16 +148,13 @@ join OMNI_Setup os on ccl.cid=os.cid ";
     }
     public string response(bool status, string message, string error, DataTable ds)
     {
-        if (ds is DataTable && ds != null)
+        if (ds != null)
         {
-            string _response = "{\"status\":\"" + status.ToString().ToLower() + "\",\"message\":\"" + message + "\",\"error\":" + JsonConvert.ToString(error) + ",\"data\":" + JsonConvert.SerializeObject(ds) + "}";
-            return _response;
-
+            return "{\"status\":\"" + status.ToString().ToLower() + "\",\"message\":\"" + message + "\",\"error\":" + JsonConvert.ToString(error) + ",\"data\":" + JsonConvert.SerializeObject(ds) + "}";
         }
         else
         {
-            string _response = "{\"status\":\"" + status.ToString().ToLower() + "\",\"message\":\"" + message + "\",\"error\":" + JsonConvert.ToString(error) + ",\"data\":\"" + "[]" + "\"}";
-            return _response;
+            return "{\"status\":\"" + status.ToString().ToLower() + "\",\"message\":\"" + message + "\",\"error\":" + JsonConvert.ToString(error) + ",\"data\":\"" + "[]" + "\"}";
         }
     }
 }

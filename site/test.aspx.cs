@@ -30,15 +30,13 @@ public class Test : System.Web.UI.Page, IRequiresSessionState
 
     private string GetDomain(string url)
     {
-        string s = url;
-        int i;
-        i = s.IndexOf("//");
+        int i = url.IndexOf("//");
         if (i < 0)
         {
             // With no "//", takes text before the first '/'; an empty url returns an empty string.
-            return s.Split('/')[0];
+            return url.Split('/')[0];
         }
-        return s.Substring(i + 2).Split('/')[0];
+        return url.Substring(i + 2).Split('/')[0];
     }
 
     private FunciotnClass fobj = new FunciotnClass();

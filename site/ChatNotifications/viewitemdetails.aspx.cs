@@ -97,8 +97,7 @@ public partial class ChatNotifications_ViewItemDetails : System.Web.UI.Page
         if (txtCommentBox.Text != "")
         {
 
-            var res = "";
-            res = fbClassObj.FaceBookSendComment(txtCommentBox.Text, Request.QueryString["PostId"], pagename.ToolTip);
+            var res = fbClassObj.FaceBookSendComment(txtCommentBox.Text, Request.QueryString["PostId"], pagename.ToolTip);
 
             dynamic resComment = Newtonsoft.Json.JsonConvert.DeserializeObject(res.Replace("API ERROR Comment:", ""));
 
@@ -129,9 +128,7 @@ public partial class ChatNotifications_ViewItemDetails : System.Web.UI.Page
             if (txtComment.Text != "")
             {
 
-                var res = "";
-
-                res = fbClassObj.FaceBookSendComment(txtComment.Text, commentID, pagename.ToolTip);
+                var res = fbClassObj.FaceBookSendComment(txtComment.Text, commentID, pagename.ToolTip);
 
                 dynamic resComment = Newtonsoft.Json.JsonConvert.DeserializeObject(res.Replace("API ERROR Comment:", ""));
 
